@@ -1,6 +1,6 @@
 /*
  * Adjusts lance, implant and surgery defs once defs are loaded. LancePatcher rewrites both psychic
- * lances' verb range, line of sight, market value and charges from the settings, keeping each
+ * lances' verb range, line of sight, warmup, market value and charges from the settings, keeping each
  * lance's first-seen values so a zero step restores them. ArchotechAutoPatcher finds archotech
  * implants that have an install recipe, gives them a self-install use and an unanaesthetized
  * removal recipe, and fills the hediff set that the damage prefix reads. CompUsable_Archotech
@@ -81,6 +81,7 @@ namespace TrueArchotechnology
                 {
                     range = verb != null ? verb.range : 0f,
                     requireLineOfSight = verb != null ? verb.requireLineOfSight : true,
+                    warmupTime = verb != null ? verb.warmupTime : 0f,
                     marketValue = stat != null ? stat.value : 0f,
                     maxCharges = compCharged != null ? compCharged.maxCharges : 1,
                     destroyOnEmpty = compCharged != null ? compCharged.destroyOnEmpty : true
@@ -92,14 +93,16 @@ namespace TrueArchotechnology
                 if (oldFunc)
                 {
                     // With old functionality the lance can target any distance without line of
-                    // sight. The radius-ring prefix below keeps this range from being drawn.
+                    // sight or warmup. The radius-ring prefix below keeps this range from being drawn.
                     verb.range = 999.9f;
                     verb.requireLineOfSight = false;
+                    verb.warmupTime = 0f;
                 }
                 else
                 {
                     verb.range = original.range;
                     verb.requireLineOfSight = original.requireLineOfSight;
+                    verb.warmupTime = original.warmupTime;
                 }
             }
 
