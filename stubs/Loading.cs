@@ -183,6 +183,7 @@ namespace Verse
         public static void LoadAllPlayData(params string[] modFolders)
         {
             Log.Received.Clear();
+            Messages.Received.Clear();
             LoadedModManager.ModHandles.Clear();
             Translator.keyed.Clear();
             GenTypes.assemblies.Clear();
