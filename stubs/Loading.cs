@@ -185,6 +185,10 @@ namespace Verse
             Log.Received.Clear();
             Messages.Received.Clear();
             LoadedModManager.ModHandles.Clear();
+            // A fresh game process starts with no Harmony patches; a later start in the same process
+            // removes the earlier start's patches before the mods apply theirs again.
+            Type harmony = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("HarmonyLib.Harmony")).FirstOrDefault(t => t != null);
+            harmony?.GetMethod("UnpatchAll").Invoke(Activator.CreateInstance(harmony, "StandInGame"), new object[] { null });
             Translator.keyed.Clear();
             GenTypes.assemblies.Clear();
             GenTypes.assemblies.Add(typeof(Def).Assembly);
