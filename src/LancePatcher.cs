@@ -272,9 +272,9 @@ namespace TrueArchotechnology
 
         public override System.Collections.Generic.IEnumerable<FloatMenuOption> CompFloatMenuOptions(Pawn selPawn)
         {
-            // Takes the first recipe that accepts the item as an ingredient. If that recipe adds
-            // no hediff, no options are shown.
-            var recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.ingredients.Any(i => i.filter.Allows(parent.def)));
+            // Takes the first recipe that adds a hediff and accepts the item as an ingredient, as
+            // the patcher does.
+            var recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.addsHediff != null && r.ingredients.Any(i => i.filter.Allows(parent.def)));
             
             if (recipe == null || recipe.addsHediff == null)
             {
@@ -336,7 +336,7 @@ namespace TrueArchotechnology
             base.DoEffect(usedBy);
             // This uses the same recipe lookup as the menu, so the hediff added matches the one
             // the options were built from.
-            RecipeDef recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.ingredients.Any(i => i.filter.Allows(parent.def)));
+            RecipeDef recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.addsHediff != null && r.ingredients.Any(i => i.filter.Allows(parent.def)));
             if (recipe == null || recipe.addsHediff == null) return;
 
             BodyPartRecord targetPart = null;

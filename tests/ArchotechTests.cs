@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using RimWorld;
 using TrueArchotechnology;
@@ -28,7 +29,17 @@ public class ArchotechTests
     [Fact]
     public void SelfInstallOnTheChosenPartUsesUpOneItem()
     {
-        Game.Start();
+        // Another mod's implant whose earlier-listed recipe takes it as an ingredient but adds no hediff.
+        string otherMod = Game.NewFolder();
+        Directory.CreateDirectory(Path.Combine(otherMod, "Defs"));
+        File.WriteAllText(Path.Combine(otherMod, "Defs", "Claw.xml"), @"<Defs>
+  <ThingDef><defName>ArchotechClaw</defName><label>archotech claw</label><category>Item</category><techLevel>Archotech</techLevel><isTechHediff>true</isTechHediff></ThingDef>
+  <HediffDef><defName>ArchotechClaw</defName><label>archotech claw</label><hediffClass>Hediff_AddedPart</hediffClass></HediffDef>
+  <RecipeDef><defName>SmeltArchotechClaw</defName><label>smelt</label><ingredients><li><filter><thingDefs><li>ArchotechClaw</li></thingDefs></filter></li></ingredients></RecipeDef>
+  <RecipeDef><defName>InstallArchotechClaw</defName><label>install</label><addsHediff>ArchotechClaw</addsHediff><appliedOnFixedBodyParts><li>Arm</li></appliedOnFixedBodyParts>
+    <ingredients><li><filter><thingDefs><li>ArchotechClaw</li></thingDefs></filter></li></ingredients></RecipeDef>
+</Defs>");
+        Game.Start(null, otherMod);
         var pawn = Game.Colonist();
         var stack = Game.Spawn("ArchotechArm", 3);
         stack.stackCount = 2;
@@ -41,6 +52,10 @@ public class ArchotechTests
         Assert.Equal(new[] { "right arm" }, pawn.health.hediffSet.hediffs.Where(h => h.def.defName == "ArchotechArm").Select(h => h.Part.Label));
         Assert.Equal((1, true), (stack.stackCount, stack.Spawned));
         Assert.Contains("human has successfully interfaced with the archotech arm in their right arm.", Messages.Received);
+
+        FloatMenuMakerMap.GetOptions(pawn, Game.Spawn("ArchotechClaw", 4))[0].action();
+        Game.Ticks(300);
+        Assert.Equal("left arm", pawn.health.hediffSet.hediffs.Single(h => h.def.defName == "ArchotechClaw").Part.Label);
     }
 
     [Fact]

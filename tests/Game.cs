@@ -12,10 +12,10 @@ static class Game
 
     static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "About", "About.xml")) ? dir : FindRoot(Path.GetDirectoryName(dir));
 
-    public static TrueArchotechnologyMod Start(string configFolder = null)
+    public static TrueArchotechnologyMod Start(string configFolder = null, params string[] otherMods)
     {
         GenFilePaths.ConfigFolderPath = configFolder ?? NewFolder();
-        PlayDataLoader.LoadAllPlayData(Path.Combine(Root, "stubs", "Core"), Root);
+        PlayDataLoader.LoadAllPlayData(new[] { Path.Combine(Root, "stubs", "Core"), Root }.Concat(otherMods).ToArray());
         return LoadedModManager.ModHandles.OfType<TrueArchotechnologyMod>().Single();
     }
 
