@@ -20,7 +20,7 @@ namespace TrueArchotechnology
         /// <summary>
         /// Set by a slider from 0 to 100 and labelled as a percent.
         /// </summary>
-        public float archotechDamageReduction = 0.5f;
+        public float archotechDamageReduction = 50f;
         public bool extractArchotechFromCorpses = false;
         public bool archotechPartsAreAwesome = true;
         public bool lancesOldFunctionality = true;
@@ -43,7 +43,7 @@ namespace TrueArchotechnology
             // Each key's default matches its field initializer, so a missing key loads the same
             // value a fresh install has.
             Scribe_Values.Look(ref indestructibleArchotech, "indestructibleArchotech", true);
-            Scribe_Values.Look(ref archotechDamageReduction, "archotechDamageReduction", 0.5f);
+            Scribe_Values.Look(ref archotechDamageReduction, "archotechDamageReduction", 50f);
             Scribe_Values.Look(ref extractArchotechFromCorpses, "extractArchotechFromCorpses", false);
             Scribe_Values.Look(ref archotechPartsAreAwesome, "archotechPartsAreAwesome", true);
             Scribe_Values.Look(ref lancesOldFunctionality, "lancesOldFunctionality", true);

@@ -125,6 +125,8 @@ public class ArchotechTests
         var settings = TrueArchotechnologyMod.settings;
         var pawn = Game.Colonist();
         Game.Add(pawn, "ArchotechArm", "left arm");
+        Game.Add(pawn, "ArchotechEye", "left eye");
+        Assert.Equal(2f, Injure(pawn, "left eye", 4f));
         settings.archotechDamageReduction = 25f;
 
         Game.Add(pawn, "MissingBodyPart", "left arm");
@@ -134,7 +136,6 @@ public class ArchotechTests
         Assert.Equal(0f, Injure(pawn, "left arm", 4f));
         Assert.Equal(40f, Injure(pawn, "right arm", 40f));
 
-        Game.Add(pawn, "ArchotechEye", "left eye");
         settings.archotechDamageReduction = 100f;
         Assert.Equal(0f, Injure(pawn, "left eye", 1f));
         settings.indestructibleArchotech = false;
