@@ -276,7 +276,7 @@ namespace TrueArchotechnology
             // the patcher does.
             var recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.addsHediff != null && r.ingredients.Any(i => i.filter.Allows(parent.def)));
             
-            if (recipe == null || recipe.addsHediff == null)
+            if (recipe == null)
             {
                 yield break;
             }
@@ -337,7 +337,7 @@ namespace TrueArchotechnology
             // This uses the same recipe lookup as the menu, so the hediff added matches the one
             // the options were built from.
             RecipeDef recipe = DefDatabase<RecipeDef>.AllDefs.FirstOrDefault(r => r.addsHediff != null && r.ingredients.Any(i => i.filter.Allows(parent.def)));
-            if (recipe == null || recipe.addsHediff == null) return;
+            if (recipe == null) return;
 
             BodyPartRecord targetPart = null;
             
