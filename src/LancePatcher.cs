@@ -268,9 +268,9 @@ namespace TrueArchotechnology
         /// Maps a pawn to its chosen part. Written when a menu option is clicked; read and removed
         /// by CompUseEffect_InstallArchotech when the use ends.
         /// </summary>
-        public System.Collections.Generic.Dictionary<Pawn, BodyPartRecord> TargetParts = new System.Collections.Generic.Dictionary<Pawn, BodyPartRecord>();
+        public Dictionary<Pawn, BodyPartRecord> TargetParts = new Dictionary<Pawn, BodyPartRecord>();
 
-        public override System.Collections.Generic.IEnumerable<FloatMenuOption> CompFloatMenuOptions(Pawn selPawn)
+        public override IEnumerable<FloatMenuOption> CompFloatMenuOptions(Pawn selPawn)
         {
             // Takes the first recipe that adds a hediff and accepts the item as an ingredient, as
             // the patcher does.
@@ -393,7 +393,7 @@ namespace TrueArchotechnology
         /// <summary>
         /// Offers only parts that are present and carry the hediff this recipe removes.
         /// </summary>
-        public override System.Collections.Generic.IEnumerable<BodyPartRecord> GetPartsToApplyOn(Pawn pawn, RecipeDef recipe)
+        public override IEnumerable<BodyPartRecord> GetPartsToApplyOn(Pawn pawn, RecipeDef recipe)
         {
             if (recipe.removesHediff == null) yield break;
             foreach (BodyPartRecord part in pawn.health.hediffSet.GetNotMissingParts())
@@ -405,7 +405,7 @@ namespace TrueArchotechnology
             }
         }
 
-        public override void ApplyOnPawn(Pawn pawn, BodyPartRecord part, Pawn billDoer, System.Collections.Generic.List<Thing> ingredients, Bill bill)
+        public override void ApplyOnPawn(Pawn pawn, BodyPartRecord part, Pawn billDoer, List<Thing> ingredients, Bill bill)
         {
             Hediff hediff = pawn.health.hediffSet.hediffs.FirstOrDefault(x => x.def == recipe.removesHediff && x.Part == part);
             if (hediff != null)
