@@ -73,7 +73,7 @@ namespace TrueArchotechnology
         private const TargetIndex CorpseInd = TargetIndex.A;
         public const int RemoveTicks = 300;
 
-        protected Corpse Corpse => (Corpse)job.GetTarget(TargetIndex.A).Thing;
+        protected Corpse Corpse => (Corpse)job.GetTarget(CorpseInd).Thing;
 
         public override bool TryMakePreToilReservations(bool errorOnFailed)
         {
@@ -89,13 +89,13 @@ namespace TrueArchotechnology
         {
             // Ends the job if the corpse is destroyed or gone at any point, so the final step
             // always has a corpse to read.
-            this.FailOnDestroyedOrNull(TargetIndex.A);
-            yield return Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.Touch);
+            this.FailOnDestroyedOrNull(CorpseInd);
+            yield return Toils_Goto.GotoThing(CorpseInd, PathEndMode.Touch);
             
             // Waits RemoveTicks (300 ticks) with a progress bar over the corpse; handlingFacing
             // below keeps the pawn facing it meanwhile.
-            Toil removeToil = Toils_General.Wait(RemoveTicks, TargetIndex.A).WithProgressBarToilDelay(TargetIndex.A);
-            removeToil = removeToil.WithEffect(() => RimWorld.EffecterDefOf.Surgery, TargetIndex.A).PlaySustainerOrSound(SoundDefOf.Recipe_Surgery);
+            Toil removeToil = Toils_General.Wait(RemoveTicks, CorpseInd).WithProgressBarToilDelay(CorpseInd);
+            removeToil = removeToil.WithEffect(() => RimWorld.EffecterDefOf.Surgery, CorpseInd).PlaySustainerOrSound(SoundDefOf.Recipe_Surgery);
             removeToil.handlingFacing = true;
             yield return removeToil;
             
