@@ -50,8 +50,7 @@ namespace TrueArchotechnology
                 {
                     if (pos.DistanceTo(pawn.Position) <= Props.radius)
                     {
-                        var joy = pawn.needs.joy;
-                        joy.CurLevel += Props.recreationPerRareTick;
+                        pawn.needs.joy.CurLevel += Props.recreationPerRareTick;
                     }
                 }
             }
