@@ -106,7 +106,7 @@ namespace TrueArchotechnology
             listing.Label("Shock Lance Value: " + shockVal);
             settings.shockLanceValueStep = Mathf.RoundToInt(listing.Slider(settings.shockLanceValueStep, 0, 280));
 
-            string shockCharges = ParseChargesLabel(settings.shockLanceCharges);
+            string shockCharges = GetChargesLabel(settings.shockLanceCharges);
             listing.Label("Shock Lance Charges: " + shockCharges);
             settings.shockLanceCharges = Mathf.RoundToInt(listing.Slider(settings.shockLanceCharges, 0, 11));
 
@@ -116,7 +116,7 @@ namespace TrueArchotechnology
             listing.Label("Insanity Lance Value: " + insanityVal);
             settings.insanityLanceValueStep = Mathf.RoundToInt(listing.Slider(settings.insanityLanceValueStep, 0, 280));
 
-            string insanityCharges = ParseChargesLabel(settings.insanityLanceCharges);
+            string insanityCharges = GetChargesLabel(settings.insanityLanceCharges);
             listing.Label("Insanity Lance Charges: " + insanityCharges);
             settings.insanityLanceCharges = Mathf.RoundToInt(listing.Slider(settings.insanityLanceCharges, 0, 11));
 
@@ -170,7 +170,7 @@ namespace TrueArchotechnology
         /// Turns a charge step into its label: 0 is Use Default, 11 is Infinite, and 1 to 10 show
         /// the number itself.
         /// </summary>
-        private string ParseChargesLabel(int chargesStep)
+        private string GetChargesLabel(int chargesStep)
         {
             if (chargesStep == 0) return "Use Default";
             if (chargesStep == 11) return "Infinite";
